@@ -2,6 +2,7 @@ using Dalrotia.Messaging;
 using Dalrotia.VPN.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Nito.AsyncEx;
 using System;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -20,9 +21,9 @@ namespace FendaLix
         private const string clientID = "<client-id>";
         private const string clientSecret = "<client-secret>";
 
-        private const string loginEndpoint = "https://accounts.example/login/";
-        private const string tokenEndpoint = "https://accounts.example/oauth/token";
-        private const string userProfileEndpoint = "https://accounts.example/wp-json/api/v1/user/";
+        private static string loginEndpoint => VpnSettings.AccountsUrl + "login/";
+        private static string tokenEndpoint => VpnSettings.AccountsUrl + "oauth/token";
+        private static string userProfileEndpoint => VpnSettings.AccountsUrl + "wp-json/api/v1/user/";
 
         internal int PollingInterval { get; set; } = 5000;
 
@@ -36,14 +37,14 @@ namespace FendaLix
 
         public Authenticator()
             : this(
-                  DiContainer.Resolve<ISettings>(),
+                  DiContainer.DiContainer.Resolve<ISettings>(),
                   new VpnApiClient<JObject>(
-                      DiContainer.Resolve<ISettings>(), 
+                      DiContainer.DiContainer.Resolve<ISettings>(), 
                       new HttpClient(), tokenEndpoint, 
                       "OAuth",
                       null),
-                      DiContainer.Resolve<IDeviceId>(),
-                      DiContainer.Resolve<IWebViewer>())
+                      DiContainer.DiContainer.Resolve<IDeviceId>(),
+                      DiContainer.DiContainer.Resolve<IWebViewer>())
         {
         }
 
@@ -67,7 +68,7 @@ namespace FendaLix
 
             // The profile client is created lazily on first request, and only then is it
             // subscribed to token changes, so the handler is attached once.
-            DiContainer.SetGetter("UserProfile", 
+            DiContainer.DiContainer.SetGetter("UserProfile", 
                 () => {
                     if (this.userProfile == null)
                     {
@@ -205,7 +206,7 @@ namespace FendaLix
         {
             var pollHttpClient = new HttpClient();
 
-            string request = string.Format("https://accounts.example/wp-json/oauth/state/token/{0}", this.state);
+            string request = string.Format(VpnSettings.AccountsUrl + "wp-json/oauth/state/token/{0}", this.state);
             Serilog.Log.Debug($"Polling for access-token: {request}");
             
             int count = 0;

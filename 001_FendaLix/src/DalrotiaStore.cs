@@ -9,7 +9,7 @@ namespace FendaLix
         public Task Purchase()
         {
             // Null when no IUserManagement is registered; callers must handle a null Task.
-            return DiContainer.Resolve<IUserManagement>()?.StartUpgrade();
+            return DiContainer.DiContainer.Resolve<IUserManagement>()?.StartUpgrade();
         }
     }
 }

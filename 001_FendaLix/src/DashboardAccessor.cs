@@ -13,8 +13,8 @@ namespace FendaLix
 
         public DashboardAccessor()
                     : this(
-                          DiContainer.Resolve<IWebViewer>(),
-                          DiContainer.Resolve<IOAuth>())
+                          DiContainer.DiContainer.Resolve<IWebViewer>(),
+                          DiContainer.DiContainer.Resolve<IOAuth>())
         {
         }
 
@@ -64,7 +64,7 @@ namespace FendaLix
 
         public Task OpenDashboard()
         {
-            return OpenLinkOrLoggedIn("https://accounts.example/dashboard");
+            return OpenLinkOrLoggedIn(VpnSettings.AccountsUrl + "dashboard");
         }
 
         public Task StartLogin()
@@ -76,7 +76,7 @@ namespace FendaLix
 
         public Task StartUpgrade()
         {
-            return OpenLinkOrLoggedIn("https://accounts.example/upgrade");
+            return OpenLinkOrLoggedIn(VpnSettings.AccountsUrl + "upgrade");
         }
     }
 }

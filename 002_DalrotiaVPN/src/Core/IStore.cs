@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Dalrotia.VPN.Core
+{
+    public interface IStore
+    {
+        Task Purchase();
+    }
+}

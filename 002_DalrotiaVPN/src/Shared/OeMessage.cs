@@ -1,0 +1,7 @@
+namespace Dalrotia.VPN.Shared
+{
+    public class OeMessage
+    {
+        public OeMessageType Type { get; set; }
+    }
+}
