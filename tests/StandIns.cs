@@ -1,3 +1,4 @@
+// The tests' stand-ins for the host program's services, and the OAuth stand-in server started in-process.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
