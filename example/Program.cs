@@ -29,12 +29,12 @@ namespace Example
 
             var oauth = DiContainer.DiContainer.Resolve<IOAuth>();
             oauth.AccessTokenChanged += (sender, e) => Console.WriteLine($"token changed: {e.Value}");
+            var userManagement = DiContainer.DiContainer.Resolve<IUserManagement>();
             string line;
             while ((line = Console.ReadLine()) != null)
             {
                 var words = line.Trim().Split(' ', 2);
                 var argument = words.Length > 1 ? words[1] : string.Empty;
-                var userManagement = DiContainer.DiContainer.Resolve<IUserManagement>();
                 try
                 {
                     switch (words[0])

@@ -52,8 +52,9 @@ namespace Dalrotia.VPN.Core
             string body = null;
             try
             {
-                var message = new HttpRequestMessage(HttpMethod.Post, request.StartsWith("?") ? this.url + request : this.url);
-                if (!request.StartsWith("?"))
+                var isQuery = request.StartsWith("?");
+                var message = new HttpRequestMessage(HttpMethod.Post, isQuery ? this.url + request : this.url);
+                if (!isQuery)
                 {
                     message.Content = new StringContent(request, Encoding.UTF8, "application/json");
                 }

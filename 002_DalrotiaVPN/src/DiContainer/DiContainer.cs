@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 
 namespace DiContainer
 {
@@ -24,8 +25,7 @@ namespace DiContainer
                     var exported = AppDomain.CurrentDomain.GetAssemblies()
                         .Where(a => a == contract || a.GetReferencedAssemblies().Any(n => n.Name == contract.GetName().Name))
                         .SelectMany(a => a.GetTypes())
-                        .Where(t => t.GetCustomAttributes(typeof(ExportAttribute), false)
-                            .Any(e => ((ExportAttribute)e).ContractType == typeof(T)))
+                        .Where(t => t.GetCustomAttribute<ExportAttribute>()?.ContractType == typeof(T))
                         .OrderBy(t => t.Assembly == contract)
                         .FirstOrDefault();
                     if (exported == null)
