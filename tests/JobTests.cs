@@ -58,6 +58,11 @@ namespace Tests
             await this.user.StartUpgrade();
             Assert.Equal((VpnSettings.AccountsUrl + "dashboard/?token=" + this.user.Token, HttpStatusCode.OK), this.viewer.Shown[^2]);
             Assert.Equal((VpnSettings.AccountsUrl + "upgrade/?token=" + this.user.Token, HttpStatusCode.OK), this.viewer.Shown[^1]);
+
+            var oauth = new OAuth();
+            oauth.ApplyTokenData("{\"access_token\":\"a+b/c=\",\"expires_in\":3600}");
+            await new DashboardAccessor(this.viewer, oauth).OpenDashboard();
+            Assert.EndsWith("/dashboard/?token=a%2Bb%2Fc%3D", this.viewer.Shown[^1].Url);
         }
 
         [Fact]
@@ -138,6 +143,9 @@ namespace Tests
             var first = oauth.AccessToken;
             var renewed = Next(h => oauth.AccessTokenChanged += h);
             Assert.NotEqual(first, await renewed.WaitAsync(wait));
+            oauth.Clear();
+            await Task.Delay(1500);
+            Assert.Empty(oauth.AccessToken);
             this.server.ExpiresIn = 3600;
         }
 

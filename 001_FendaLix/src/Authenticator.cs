@@ -204,7 +204,7 @@ namespace FendaLix
         /// </summary>
         internal async Task<string> PollForToken(int timeout = 300000)
         {
-            var pollHttpClient = new HttpClient();
+            using var pollHttpClient = new HttpClient();
 
             string request = string.Format(VpnSettings.AccountsUrl + "wp-json/oauth/state/token/{0}", this.state);
             Serilog.Log.Debug($"Polling for access-token: {request}");

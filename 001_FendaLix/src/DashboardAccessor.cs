@@ -56,8 +56,8 @@ namespace FendaLix
             }
             else
             {
-                // The access token goes into the query string of the page being opened.
-                this.webViewer.Show($"{link}/?token=" + this.authenticator.AccessToken);
+                // The access token goes, escaped, into the query string of the page being opened.
+                this.webViewer.Show($"{link}/?token=" + Uri.EscapeDataString(this.authenticator.AccessToken));
                 return Task.FromResult(true);
             }
         }

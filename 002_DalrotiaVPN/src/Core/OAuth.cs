@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using DiContainer;
 using Newtonsoft.Json;
@@ -20,6 +21,8 @@ namespace Dalrotia.VPN.Core
         public string AccessToken { get; private set; }
 
         private readonly IVpnApiClient<JObject> apiClient;
+
+        private CancellationTokenSource renewal = new CancellationTokenSource();
 
         public OAuth()
             : this(new VpnApiClient<JObject>(DiContainer.DiContainer.Resolve<ISettings>(), new System.Net.Http.HttpClient(), VpnSettings.OeApiUrl + "oauth/token", "OAuth"))
@@ -47,6 +50,7 @@ namespace Dalrotia.VPN.Core
 
         public void Clear()
         {
+            renewal.Cancel();
             apiClient.Clear();
             // Set to empty rather than null, and listeners are always told, even if it was already
             // empty.
@@ -84,8 +88,8 @@ namespace Dalrotia.VPN.Core
             AccessToken = response["access_token"]?.ToString();
             AccessTokenChanged?.Invoke(this, new EventArgs<string>(AccessToken));
 
-            // Each new token starts its own renewal timer; the next refresh begins once expires_in
-            // seconds pass. A missing expires_in throws here.
+            // Each new token starts a renewal timer in place of the last one; the next refresh begins
+            // once expires_in seconds pass. A missing expires_in throws here.
             RefreshOnTtl((int)response["expires_in"], response["refresh_token"]?.ToString()).CatchAll();
         }
 
@@ -94,8 +98,10 @@ namespace Dalrotia.VPN.Core
         /// </summary>
         private async Task RefreshOnTtl(int ttlSeconds, string refreshToken)
         {
+            renewal.Cancel();
+            renewal = new CancellationTokenSource();
             // The delay is in milliseconds, so a ttl of 3600 waits 3,600,000 ms, or one hour.
-            await Task.Delay(ttlSeconds * 1000);
+            await Task.Delay(ttlSeconds * 1000, renewal.Token);
 
             await apiClient.Refresh($"?grant_type=refresh_token&client_id=avpn0&refresh_token={refreshToken}");
             // Reads the refreshed data so a new token restarts the timer.
