@@ -33,11 +33,13 @@ namespace Tests
     [DiContainer.Export(typeof(IWebViewer))]
     public class WebViewer : IWebViewer
     {
+        private readonly HttpClient httpClient = new HttpClient();
+
         public List<(string Url, HttpStatusCode Status)> Shown { get; } = new List<(string, HttpStatusCode)>();
 
         public void Show(string url)
         {
-            this.Shown.Add((url, new HttpClient().GetAsync(url).GetAwaiter().GetResult().StatusCode));
+            this.Shown.Add((url, this.httpClient.GetAsync(url).GetAwaiter().GetResult().StatusCode));
         }
     }
 
