@@ -49,7 +49,7 @@ namespace FendaLix
         }
 
         /// <summary>
-        /// Constructo with arguments for unit tests
+        /// Constructor with arguments for unit tests
         /// </summary>
         /// <param name="settings"></param>
         /// <param name="httpClient">mocked version</param>
@@ -89,7 +89,7 @@ namespace FendaLix
             // TokenExpiration stays as it was.
             if (data == null || data.TryGetValue("error", out var _))
             {
-                Serilog.Log.Debug($"Could not refresh token");
+                Serilog.Log.Debug("Could not refresh token");
                 this.AccessTokenChanged?.Invoke(this, new EventArgs<string>(AccessToken));
                 return;
             }
@@ -142,7 +142,7 @@ namespace FendaLix
                     return;
                 }
 
-                Serilog.Log.Debug($"Refreshing access token.");
+                Serilog.Log.Debug("Refreshing access token.");
                 // Pushes the expiry ten seconds ahead before the request, so callers reading
                 // AccessToken in the meantime don't start another refresh; if no new data arrives,
                 // the token counts as expired again after those ten seconds.
@@ -168,10 +168,10 @@ namespace FendaLix
             // 32 random bytes encode to 43 base64url characters with no padding; the same value
             // keys the polling URL, which ties this login to its token.
             this.state = randomDataBase64url(32);
-            var request = string.Format(string.Format(
+            var request = string.Format(
                 "{0}?scope=license&client_id={1}&client_secret={2}&state={3}&di={4}&dn={5}&dt=desktop",
                 loginEndpoint, clientID, clientSecret, this.state, this.deviceId.Get40,
-                Environment.MachineName));
+                Environment.MachineName);
             Serilog.Log.Debug($"Authorization request: {loginEndpoint}");
             webViewer.Show(request);
 
