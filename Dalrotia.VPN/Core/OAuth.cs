@@ -34,8 +34,7 @@ namespace Dalrotia.VPN.Core
             this.apiClient = apiClient;
 
             // Picks up a token the client already holds, without raising AccessTokenChanged.
-            var response = this.apiClient.Data;
-            AccessToken = response?["access_token"]?.ToString();
+            AccessToken = this.apiClient.Data?["access_token"]?.ToString();
 
             this.apiClient.DataChanged += OnDataChanged;
         }
@@ -73,8 +72,7 @@ namespace Dalrotia.VPN.Core
 
         private void HandleHttpResponse()
         {
-            var response = apiClient.Data;
-            HandleHttpResponse(response);
+            HandleHttpResponse(apiClient.Data);
         }
 
         private void HandleHttpResponse(JObject response)
@@ -85,7 +83,7 @@ namespace Dalrotia.VPN.Core
             // An unchanged token raises no event and starts no second timer.
             if (accessToken == AccessToken) return;
 
-            AccessToken = response["access_token"]?.ToString();
+            AccessToken = accessToken;
             AccessTokenChanged?.Invoke(this, new EventArgs<string>(AccessToken));
 
             // Each new token starts a renewal timer in place of the last one; the next refresh begins
